@@ -103,7 +103,7 @@ namespace Radius.SiriusCAD.Cloud.FileSysRepositories
             // value is not kept.
             try
             {
-                var reposInfoPath = Path.Combine(reposDir, "RepositoryInfo.xml");
+                var reposInfoPath = Path.Combine(reposDir, reposFileName);
                 var reposInfo = RepositoryInfo.Load(XElement.Load(reposInfoPath));
             }
             catch(Exception ex)
@@ -382,8 +382,7 @@ namespace Radius.SiriusCAD.Cloud.FileSysRepositories
         #region Implementation
 
         /// <summary>
-        /// Name of the description file that marks a folder as a repository; the constructor spells
-        /// the same name out as a literal.
+        /// Name of the description file that marks a folder as a repository.
         /// </summary>
         static string reposFileName { get { return "RepositoryInfo.xml"; } }
         string _reposDir;
