@@ -37,7 +37,7 @@ namespace Radius.SiriusCAD.Cloud.FileSysRepositories
             try
             {
                 var reposInfoPath = Path.Combine(reposDir, FileSysCDURepository.reposFileName);
-                var reposInfo = RepositoryInfo.Load(XElement.Load(reposInfoPath));
+                RepositoryInfo.Load(XElement.Load(reposInfoPath));
                 return true;
             }
             catch
@@ -104,7 +104,7 @@ namespace Radius.SiriusCAD.Cloud.FileSysRepositories
             try
             {
                 var reposInfoPath = Path.Combine(reposDir, reposFileName);
-                var reposInfo = RepositoryInfo.Load(XElement.Load(reposInfoPath));
+                RepositoryInfo.Load(XElement.Load(reposInfoPath));
             }
             catch(Exception ex)
             {
