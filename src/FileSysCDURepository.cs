@@ -49,7 +49,7 @@ namespace Radius.SiriusCAD.Cloud.FileSysRepositories
         {
             if (name == null)
                 throw new ArgumentNullException("name");
-            else if (string.IsNullOrEmpty("reposDir"))
+            else if (string.IsNullOrEmpty(reposDir))
                 throw new ArgumentException("reposDir");
             else if (!Directory.Exists(reposDir))
                 throw new ArgumentException("reposDir");
